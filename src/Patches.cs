@@ -249,3 +249,20 @@ internal static class UpgradeAttemptPatch
         }
     }
 }
+
+[HarmonyPatch(typeof(InventoryGui), "UpdateRecipe")]
+internal static class CuttingChancePatch
+{
+    /// <summary>
+    /// In gem mode the selected upgrade of a Wisplight shows its chance of success.
+    /// </summary>
+    private static void Postfix(InventoryGui __instance, Player player)
+    {
+        ItemDrop.ItemData item = __instance.m_selectedRecipe.ItemData;
+        if (WisplightUpgradesPlugin.GemMode && WisplightUpgrade.IsOwnRecipe(__instance.m_selectedRecipe.Recipe)
+            && WisplightUpgrade.IsWisplight(item))
+        {
+            JewelcraftingCompat.ShowCuttingChance(__instance, WisplightUpgrade.SuccessChance(player, item.m_quality));
+        }
+    }
+}
