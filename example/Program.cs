@@ -34,7 +34,7 @@ void Tab()
 void ZenUIPanel()
 {
 	Console.WriteLine("ZenUI crafting panel:");
-	foreach ((Recipe recipe, ItemDrop.ItemData item) in ZenUI.Section.CraftingPanel.Rows) Console.WriteLine($"  {recipe.name} -> {item.m_shared.m_name} q{item.m_quality}");
+	foreach ((Recipe recipe, ItemDrop.ItemData item) in ZenUI.Section.CraftingPanel.Rows) Console.WriteLine($"  {recipe.name} -> {Localization.instance.Localize(item.m_shared.m_name)} q{item.m_quality}");
 }
 
 void Socket(string[] w)
@@ -93,7 +93,7 @@ void Run(string[] w)
 			gui.SetRecipe(int.Parse(w[1]) - 1);
 			InventoryGui.RecipeDataPair selected = gui.m_selectedRecipe;
 			int quality = selected.ItemData != null ? selected.ItemData.m_quality + 1 : 1;
-			Console.WriteLine($"{selected.Recipe.name}" + (gui.m_itemCraftType.gameObject.activeSelf ? ": " + gui.m_itemCraftType.text : ""));
+			Console.WriteLine($"{selected.Recipe.name}" + (gui.m_itemCraftType.gameObject.activeSelf && gui.m_itemCraftType.text != "" ? ": " + gui.m_itemCraftType.text : ""));
 			Console.WriteLine("costs: " + string.Join(", ", selected.Recipe.m_resources.Select(r => r.m_resItem.name + " " + r.GetAmount(quality))));
 			Console.WriteLine(player.HaveRequirements(selected.Recipe, false, quality) ? "can craft" : "cannot craft");
 			break;
