@@ -13,7 +13,7 @@ using UnityEngine;
 /// Installs the plugin once for the whole test process, as BepInEx would, beside the mods it talks
 /// to, and starts the game; each test begins from the default settings and a new player.
 /// </summary>
-internal static class Host
+internal static partial class Host
 {
 	internal const string Guid = "com.drabevex.wisplightupgrades";
 	internal static InventoryGui Gui => InventoryGui.instance;
@@ -21,17 +21,21 @@ internal static class Host
 	static Host()
 	{
 		if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
-		Chainloader.Load("WisplightUpgrades", "Jewelcrafting", "ConditionalConfigSync", "ZenUI");
+		Chainloader.Load(Installed);
 		GameContent.Start();
 	}
 
-	internal static Player Reset(bool gemMode)
+	/// <summary>Default settings, Jewelcrafting's Wisplight gem on or off where it is installed, and a new player.</summary>
+	internal static Player Reset(bool gemMode = false)
 	{
 		foreach (PluginInfo info in Chainloader.PluginInfos.Values)
 		{
 			foreach (BepInEx.Configuration.ConfigEntryBase entry in info.Instance.Config.Entries) entry.BoxedValue = entry.DefaultValue;
 		}
-		Set(Jewelcrafting.Jewelcrafting.GUID, "General", "WisplightGem", gemMode ? "On" : "Off");
+		if (Chainloader.PluginInfos.ContainsKey("org.bepinex.plugins.jewelcrafting"))
+		{
+			Set("org.bepinex.plugins.jewelcrafting", "General", "WisplightGem", gemMode ? "On" : "Off");
+		}
 		MessageHud.Shown.Clear();
 		return GameContent.NewPlayer();
 	}
