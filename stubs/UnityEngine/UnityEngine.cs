@@ -165,7 +165,6 @@ namespace UnityEngine
 	{
 		internal List<Transform> children = new List<Transform>();
 		public Transform parent { get; private set; }
-		public Vector3 position;
 		public Vector3 lossyScale => new Vector3(1f, 1f, 1f);
 
 		public void SetParent(Transform value)

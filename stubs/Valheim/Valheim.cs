@@ -238,7 +238,6 @@ public class SE_Demister : StatusEffect
 		if (!m_ballInstance && m_ballPrefab)
 		{
 			m_ballInstance = Object.Instantiate(m_ballPrefab);
-			m_ballInstance.transform.position = m_character.transform.position;
 		}
 	}
 
