@@ -75,7 +75,7 @@ void Run(string[] w)
 			}
 			break;
 		case "equip":
-			player.EquipItem(Find(w[1]));
+			if (!player.EquipItem(Find(w[1]))) throw new ArgumentException(w[1] + " cannot be equipped");
 			break;
 		case "unequip":
 			player.UnequipItem(Find(w[1]));
