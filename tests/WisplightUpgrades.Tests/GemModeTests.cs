@@ -17,6 +17,13 @@ public class GemModeTests
 		return player;
 	}
 
+	/// <summary>What the selected first recipe shows as its craft type.</summary>
+	private static string Shown()
+	{
+		Host.Gui.SetRecipe(0);
+		return Host.Gui.m_itemCraftType.text;
+	}
+
 	[Fact]
 	public void EachLevelIsACraftRecipeAtTheGemcuttersTableAndTheToggleSwitchesModes()
 	{
@@ -82,19 +89,16 @@ public class GemModeTests
 		Player player = Stocked();
 		Host.Give(player, "Demister", 1);
 		Host.Tab(false);
-		Host.Gui.SetRecipe(0);
-		Assert.Equal("Warning: 80% chance of success", Host.Gui.m_itemCraftType.text);
+		Assert.Equal("Warning: 80% chance of success", Shown());
 		Host.Set(Jc, "UpgradeChances", "SimplePurple", "100");
-		Host.Gui.SetRecipe(0);
-		Assert.Equal("", Host.Gui.m_itemCraftType.text);
+		Assert.Equal("", Shown());
 		// The description made room once, whichever test showed a chance first: 100 high in the game content.
 		Assert.Equal(70f, Host.Gui.m_recipeDecription.GetComponent<RectTransform>().sizeDelta.y);
 
 		Host.Set(Jc, "General", "WisplightGem", "Off");
 		Host.Stand(player, "piece_workbench", 1);
 		Host.Tab(true);
-		Host.Gui.SetRecipe(0);
-		Assert.Equal("Upgrade to quality 2", Host.Gui.m_itemCraftType.text);
+		Assert.Equal("Upgrade to quality 2", Shown());
 	}
 
 	[Fact]
@@ -105,14 +109,11 @@ public class GemModeTests
 		Host.Set(Jc, "UpgradeChances", "AdvancedPurple", "50");
 		player.RaiseSkill("Jewelcrafting", 50f);
 		Host.Tab(false);
-		Host.Gui.SetRecipe(0);
-		Assert.Equal("Warning: 60% chance of success", Host.Gui.m_itemCraftType.text);
+		Assert.Equal("Warning: 60% chance of success", Shown());
 		Host.Set(Jc, "Skill", "AdditiveSkillBonus", "Off");
-		Host.Gui.SetRecipe(0);
-		Assert.Equal("Warning: 55% chance of success", Host.Gui.m_itemCraftType.text);
+		Assert.Equal("Warning: 55% chance of success", Shown());
 		Utils.SetEffect(player, GemEffects.Effect.GemchangeBonus, 5f);
-		Host.Gui.SetRecipe(0);
-		Assert.Equal("Warning: 60% chance of success", Host.Gui.m_itemCraftType.text);
+		Assert.Equal("Warning: 60% chance of success", Shown());
 	}
 
 	[Fact]
