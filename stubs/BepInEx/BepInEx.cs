@@ -62,7 +62,7 @@ namespace BepInEx
 
 		protected BaseUnityPlugin()
 		{
-			Info = Bootstrap.Chainloader.PluginInfos.Values.First(i => i.Metadata.GUID == GetType().GetCustomAttribute<BepInPlugin>().GUID);
+			Info = Bootstrap.Chainloader.PluginInfos[GetType().GetCustomAttribute<BepInPlugin>().GUID];
 			Logger = new ManualLogSource(Info.Metadata.Name);
 			Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"));
 		}
