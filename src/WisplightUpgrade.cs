@@ -195,7 +195,7 @@ internal static class WisplightUpgrade
             }
 
             // Gem mode exposes the first level recipe as Recipe; null when MaxLevel is 0 or less.
-            recipe = levelRecipes.Count > 0 ? levelRecipes[0] : null;
+            recipe = count > 0 ? levelRecipes[0] : null;
         }
         catch
         {
