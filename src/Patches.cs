@@ -44,10 +44,10 @@ internal static class RegisterUpgradePatch
     [HarmonyPriority(Priority.Last)]
     private static void Postfix()
     {
-        WisplightUpgrade.Apply();
-        WisplightBall.Apply();
         // ObjectDB Awake and ZNetScene Awake may come in either order, so both rerun Apply and
         // each finishes whatever the other could not.
+        WisplightUpgrade.Apply();
+        WisplightBall.Apply();
         ZenUICompat.TryPatch();
     }
 }
