@@ -220,7 +220,6 @@ internal static class UpgradeAttemptPatch
             }
 
             Dictionary<string, int> refund = WisplightUpgrade.RollRefund(attemptedQuality);
-            Inventory playerInventory = player.GetInventory();
             // Unequips first so the equipped status effect and ball are removed before the item
             // disappears.
             if (player.IsItemEquiped(target))
@@ -228,10 +227,10 @@ internal static class UpgradeAttemptPatch
                 player.UnequipItem(target, false);
             }
 
-            playerInventory.RemoveItem(target);
+            inventory.RemoveItem(target);
             foreach (KeyValuePair<string, int> pair in refund)
             {
-                playerInventory.AddItem(
+                inventory.AddItem(
                     pair.Key, pair.Value, 1, 0, 0L, "",
                     new Vector2i(-1, -1), false, true, true);
             }
