@@ -459,7 +459,7 @@ internal static class WisplightUpgrade
     /// </summary>
     internal static float RangeFor(Player player, float defaultRange)
     {
-        float @base = defaultRange;
+        float baseRange = defaultRange;
         if (WisplightUpgradesPlugin.GemMode)
         {
             try
@@ -467,7 +467,7 @@ internal static class WisplightUpgrade
                 float jcPower = JewelcraftingCompat.WisplightPower(player);
                 if (jcPower > 0f)
                 {
-                    @base = jcPower;
+                    baseRange = jcPower;
                 }
             }
             catch
@@ -475,6 +475,6 @@ internal static class WisplightUpgrade
             }
         }
 
-        return @base * (1f + WisplightUpgradesPlugin.RangePerLevel.Value / 100f * EquippedLevel(player));
+        return baseRange * (1f + WisplightUpgradesPlugin.RangePerLevel.Value / 100f * EquippedLevel(player));
     }
 }
