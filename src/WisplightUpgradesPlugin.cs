@@ -276,11 +276,11 @@ internal static class JewelcraftingCompat
 			// here stops the description from being shrunk and moved twice.
 			if (displayGemChanceField != null && !(bool)displayGemChanceField.GetValue(null))
 			{
-				RectTransform recipeName = gui.m_recipeDecription.GetComponent<RectTransform>();
+				RectTransform recipeDescription = gui.m_recipeDecription.GetComponent<RectTransform>();
 				// Shrinking by 30 and moving up by 15 keeps the description centred on its old
 				// middle while freeing room under it.
-				recipeName.sizeDelta = new Vector2(recipeName.sizeDelta.x, recipeName.sizeDelta.y - 30f);
-				recipeName.anchoredPosition = new Vector2(recipeName.anchoredPosition.x, recipeName.anchoredPosition.y + 15f);
+				recipeDescription.sizeDelta = new Vector2(recipeDescription.sizeDelta.x, recipeDescription.sizeDelta.y - 30f);
+				recipeDescription.anchoredPosition = new Vector2(recipeDescription.anchoredPosition.x, recipeDescription.anchoredPosition.y + 15f);
 				displayGemChanceField.SetValue(null, true);
 			}
 		}
